@@ -18,6 +18,30 @@ using UnityEngine.InputSystem;
 
 namespace Desfibrilator;
 
+[BepInPlugin("garbevo.desfibrilator", "Desfibrilator", "1.0.0")]
+public sealed class Plugin : BaseUnityPlugin
+{
+    internal static Plugin Instance;
+    internal static InputAction Use;
+
+    private void Awake()
+    {
+        // Instance comes first: RevivalSideEffects.Awake reads Plugin.Instance.Config.
+        Instance = this;
+        // The HUD tells players to hold E, so Use is bound to the E key.
+        Use = new InputAction("DesfibrilatorUse", binding: "<Keyboard>/e");
+        Use.Enable();
+        new Harmony("garbevo.desfibrilator").PatchAll(typeof(Plugin).Assembly);
+        ItemFactory.Register();
+        gameObject.AddComponent<RevivalSideEffects>();
+        gameObject.AddComponent<ReviveNetwork>();
+        Log("Ciriolator loaded: shop item registered, revival and side effects running.");
+    }
+
+    internal static void Log(string message) => Instance.Logger.LogInfo(message);
+    internal static void Error(string message) => Instance.Logger.LogError(message);
+}
+
 [HarmonyPatch(typeof(GameNetcodeStuff.PlayerControllerB), "Update")]
 internal static class ConvulsionInputPatch
 {
@@ -304,7 +328,7 @@ properties.throwAnim = "";
         Part(root,"CableRetorno",new(to,-0.01f,-0.04f),new(0.012f,0.012f,0.07f),color);
     }
 
-    private static MeshRenderer Part(Transform parent, string name, Vector3 position, Vector3 scale, Color color)
+    internal static MeshRenderer Part(Transform parent, string name, Vector3 position, Vector3 scale, Color color)
     {
         var part = GameObject.CreatePrimitive(PrimitiveType.Cube);
         part.name=name;
