@@ -35,7 +35,6 @@ public sealed class Plugin : BaseUnityPlugin
         ItemFactory.Register();
         gameObject.AddComponent<RevivalSideEffects>();
         gameObject.AddComponent<ReviveNetwork>();
-        Log("Ciriolator loaded: shop item registered, revival and side effects running.");
     }
 
     internal static void Log(string message) => Instance.Logger.LogInfo(message);

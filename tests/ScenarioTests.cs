@@ -11,7 +11,7 @@ namespace Desfibrilator.Tests;
 public class ScenarioTests
 {
 	// Client 1 speaks 2 s, dies, and the host holds E on the body for 5 s.
-	private const string Revival = "join\nland\nbuy 0\nspeak 1 2\nwait 2.2\ndie 1\nwait 1\naim 0 1\npress 0\nwait 5.2\nrelease 0";
+	private const string Revival = "join\nland\nbuy 0\nspeak 1 2\nwait 3\ndie 1\nwait 1\naim 0 1\npress 0\nwait 5.2\nrelease 0";
 	// An echo comes at most 45 s and a shock at most 40 s after activation.
 	private const string UntilEffects = "wait 46";
 	private readonly List<string> output = [];
@@ -92,12 +92,13 @@ public class ScenarioTests
 	[Fact]
 	public void EchoPlaysLastWordsEverywhereAndMakesNoiseEachSecond()
 	{
-		var lines = Run(Revival, UntilEffects);
-		Assert.Contains("[host] sound: ZalvavoProximityEcho plays ZalvavoLastWords (2.00 s)", lines);
-		Assert.Contains("[client1] sound: ZalvavoProximityEcho plays ZalvavoLastWords (2.00 s)", lines);
-		// A 2 s clip makes noise at its start and 1 s later, on the host only.
+		var lines = Run(Revival.Replace("speak 1 2", "speak 1 2.5"), UntilEffects, "wait 3");
+		Assert.Contains("[host] sound: ZalvavoProximityEcho plays ZalvavoLastWords (2.50 s)", lines);
+		Assert.Contains("[client1] sound: ZalvavoProximityEcho plays ZalvavoLastWords (2.50 s)", lines);
+		// A 2.5 s clip makes noise at its start, 1 s and 2 s later, on the host only, until the next echo.
 		var echo = lines.FindIndex(l => l.StartsWith("[host] Zalvavo echo playing"));
-		Assert.Equal(2, Count(lines.Skip(echo).Take(200).ToList(), "[host] noise: at (5.00, 0.15, 0.00) range 12"));
+		var next = lines.FindIndex(echo + 1, l => l.StartsWith("[host] Zalvavo echo playing"));
+		Assert.Equal(3, Count(lines[echo..(next < 0 ? lines.Count : next)], "[host] noise: at (5.00, 0.15, 0.00) range 12"));
 		Assert.Equal(0, Count(lines, "[client1] noise"));
 	}
 

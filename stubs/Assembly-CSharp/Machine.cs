@@ -111,7 +111,7 @@ public static class Machine
 
     private static void Connect(ulong client)
     {
-        Manager.ConnectedClients[client] = new NetworkClient { ClientId = client };
+        Manager.ConnectedClients[client] = new NetworkClient();
         Round.allPlayerScripts[client].isPlayerControlled = true;
     }
 

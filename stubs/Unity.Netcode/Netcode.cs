@@ -17,7 +17,7 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
-    public sealed class NetworkClient { public ulong ClientId { get; internal set; } }
+    public sealed class NetworkClient { }
 
     public sealed class NetworkManager
     {

@@ -9,8 +9,7 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         private float[] data;
-        public int samples => data.Length;
-        public int frequency { get; private set; }
+        private int frequency;
         public float length => (float)data.Length / frequency;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new() { name = name, data = new float[lengthSamples * channels], frequency = frequency };
         public bool SetData(float[] values, int offset) { Array.Copy(values, 0, data, offset, Math.Min(values.Length, data.Length - offset)); return true; }

@@ -106,7 +106,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -125,7 +124,6 @@ namespace UnityEngine
         internal GameObject owner;
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
-        public string tag => owner.tag;
         public T GetComponent<T>() => owner.GetComponent<T>();
         public T GetComponentInParent<T>()
         {

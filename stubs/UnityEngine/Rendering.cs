@@ -32,9 +32,7 @@ namespace UnityEngine
     public sealed class Texture2D : Object
     {
         private Color[] pixels;
-        public int width { get; }
-        public int height { get; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) => pixels = new Color[width * height];
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
         public void Apply() { }
     }
