@@ -166,7 +166,10 @@ public static class Machine
             case "aim": return Aim(player, words[2]);
             case "press": Keys.Add("e"); return null;
             case "release": Keys.Remove("e"); return null;
-            case "speak": speakingFrames = (long)Math.Round(double.Parse(words[2], CultureInfo.InvariantCulture) / FrameSeconds); return null;
+            case "speak":
+                if (!double.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds)) return $"bad number '{words[2]}'";
+                speakingFrames = (long)Math.Round(seconds / FrameSeconds);
+                return null;
             case "set": return Set(words[2], words[3], words[4]);
             case "status": Status(); return null;
             default: return $"unknown command '{words[0]}'";
