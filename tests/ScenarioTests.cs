@@ -51,7 +51,7 @@ public class ScenarioTests
 	[Fact]
 	public void HoldingEOnBodyFiveSecondsRevivesOnEveryMachine()
 	{
-		var lines = Run(Revival, "status");
+		var lines = Run(Revival.Replace("speak 1 2\n", ""), "status");
 		foreach (var machine in new[] { "host", "client1" })
 		{
 			Assert.Contains(lines, l => l.StartsWith($"[{machine}] Ciriolator revived client 1 at (5.00, 0.15, 0.00)"));

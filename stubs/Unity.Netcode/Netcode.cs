@@ -75,17 +75,17 @@ namespace Unity.Netcode
     public sealed class FastBufferWriter : IDisposable
     {
         private readonly byte[] buffer;
-        public int Length { get; private set; }
+        private int length;
         public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) => buffer = new byte[size];
         private Span<byte> Take(int count)
         {
-            if (Length + count > buffer.Length) throw new OverflowException($"Writing {count} bytes past the capacity of {buffer.Length}.");
-            Length += count;
-            return buffer.AsSpan(Length - count, count);
+            if (length + count > buffer.Length) throw new OverflowException($"Writing {count} bytes past the capacity of {buffer.Length}.");
+            length += count;
+            return buffer.AsSpan(length - count, count);
         }
         public void WriteValueSafe<T>(in T value) where T : unmanaged => MemoryMarshal.Write(Take(Unsafe.SizeOf<T>()), in value);
         public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0) => value.AsSpan(offset, size < 0 ? value.Length : size).CopyTo(Take(size < 0 ? value.Length : size));
-        public byte[] ToArray() => buffer.AsSpan(0, Length).ToArray();
+        public byte[] ToArray() => buffer.AsSpan(0, length).ToArray();
         public void Dispose() { }
     }
 

@@ -6,10 +6,9 @@ namespace UnityEngine.InputSystem
     {
         private readonly string key;
         private bool enabled;
-        public string name { get; }
 
         // "<Keyboard>/e" binds the E key.
-        public InputAction(string name = null, string binding = null) { this.name = name; key = binding?[(binding.LastIndexOf('/') + 1)..]; }
+        public InputAction(string name = null, string binding = null) => key = binding?[(binding.LastIndexOf('/') + 1)..];
         public void Enable() => enabled = true;
         public bool IsPressed() => enabled && key != null && Machine.Keys.Contains(key);
         public TValue ReadValue<TValue>() where TValue : struct => default;

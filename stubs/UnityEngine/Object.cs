@@ -19,7 +19,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         public static void Destroy(Object obj) => Machine.Destroy(obj);
         public static void Destroy(Object obj, float delay) => Machine.DestroyLater(obj, delay);

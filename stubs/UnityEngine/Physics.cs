@@ -9,12 +9,10 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool isTrigger { get; set; }
-        public bool enabled { get; set; } = true;
     }
 
     public sealed class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
     }
 
@@ -33,9 +31,9 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             foreach (var box in Object.FindObjectsOfType<BoxCollider>())
             {
-                if (!box.enabled || (box.isTrigger && triggers == QueryTriggerInteraction.Ignore) || (layerMask & 1 << box.gameObject.layer) == 0) continue;
+                if ((box.isTrigger && triggers == QueryTriggerInteraction.Ignore) || (layerMask & 1 << box.gameObject.layer) == 0) continue;
                 // In the box's own frame the ray keeps its parameter, so the entry point's t is the world distance.
-                var origin = box.transform.InverseTransformPoint(ray.origin) - box.center;
+                var origin = box.transform.InverseTransformPoint(ray.origin);
                 var direction = box.transform.InverseTransformVector(ray.direction);
                 float near = 0, far = maxDistance;
                 foreach (var (o, d, half) in new[] { (origin.x, direction.x, box.size.x / 2), (origin.y, direction.y, box.size.y / 2), (origin.z, direction.z, box.size.z / 2) })
