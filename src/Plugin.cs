@@ -49,7 +49,7 @@ internal static class ConvulsionInputPatch
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         var source = new List<CodeInstruction>(instructions);
-        var writes = -1;
+        var callsite = -1;
         var target = AccessTools.Field(typeof(PlayerControllerB), nameof(PlayerControllerB.moveInputVector));
         // Recognize the native callsite itself: ReadValue<Vector2>() immediately writing
         // moveInputVector. More than one match is treated as unknown code.
@@ -62,14 +62,14 @@ internal static class ConvulsionInputPatch
                 !Equals(source[i + 1].operand, target)) continue;
             // A second matching callsite clears the match and stops the search. The hook is
             // installed only when exactly one ReadValue-to-moveInputVector pair exists.
-            if (writes >= 0) { writes = -1; break; }
-            writes = i;
+            if (callsite >= 0) { callsite = -1; break; }
+            callsite = i;
         }
-        Installed = writes >= 0;
+        Installed = callsite >= 0;
         if (Installed)
         {
             // Filter the value read from Move before it is stored in moveInputVector.
-            source.InsertRange(writes + 1,
+            source.InsertRange(callsite + 1,
             [
                 new(OpCodes.Ldarg_0),
                 new(OpCodes.Call, AccessTools.Method(typeof(ConvulsionInputPatch), nameof(Filter)))
@@ -111,15 +111,15 @@ public sealed class DefibrillatorItem : GrabbableObject
         var body = possession ? Interaction.FindAimedBody(holder) : null;
         if (possession && body != null && Interaction.IsRecoverable(body) && Interaction.RoundActive && !holder.isTypingChat && !holder.inTerminalMenu && !holder.inSpecialInteractAnimation && Plugin.Use.IsPressed() && network.Cooldown <= 0)
         {
-            var body_id = body.grabBodyObject.NetworkObjectId;
+            var bodyId = body.grabBodyObject.NetworkObjectId;
             // Switching to another body withdraws the earlier request first. Setting nextPulse to
             // 0 sends the new request at once.
-            if (requestedBody != body_id) { CancelRequest(); requestedBody = body_id; nextPulse = 0; }
+            if (requestedBody != bodyId) { CancelRequest(); requestedBody = bodyId; nextPulse = 0; }
             if (Time.realtimeSinceStartupAsDouble >= nextPulse)
             {
                 // Resent every 0.1 s of real time while the key is held. CancelRequest sends code
                 // 2 when holding stops.
-                network.Request(1, NetworkObjectId, body_id);
+                network.Request(1, NetworkObjectId, bodyId);
                 nextPulse = Time.realtimeSinceStartupAsDouble + 0.1;
             }
         }
@@ -200,13 +200,13 @@ internal static class Interaction
             // The holder's own colliders and the held tool are skipped so they never block the
             // aim.
             if (hit.collider.transform.IsChildOf(player.transform)) continue;
-            var sibling_tool = hit.collider.GetComponentInParent<DefibrillatorItem>();
-            if (sibling_tool != null && sibling_tool.playerHeldBy == player) continue;
+            var hitTool = hit.collider.GetComponentInParent<DefibrillatorItem>();
+            if (hitTool != null && hitTool.playerHeldBy == player) continue;
             var body = hit.collider.GetComponentInParent<DeadBodyInfo>();
             if (body == null)
             {
-                var ragdoll_object = hit.collider.GetComponentInParent<RagdollGrabbableObject>();
-                if (ragdoll_object != null) body = ragdoll_object.ragdoll;
+                var ragdollObject = hit.collider.GetComponentInParent<RagdollGrabbableObject>();
+                if (ragdollObject != null) body = ragdollObject.ragdoll;
             }
             if (body != null) return body;
             // Non-body triggers are passed through. The first solid non-body hit blocks the aim

@@ -120,8 +120,8 @@ public sealed class RevivalSideEffects : MonoBehaviour
 		}
 		Guard("voice capture", () =>
 		{
-			bool deadPlayback = local != null && voices.TryGetValue(local.actualClientId, out var playback) && playback.Source != null && playback.Source.isPlaying;
-			capture.Update(automaticCapture.Value, local != null && local.isPlayerControlled && !local.isPlayerDead && Interaction.RoundActive, deadPlayback);
+			bool replaying = local != null && voices.TryGetValue(local.actualClientId, out var playback) && playback.Source != null && playback.Source.isPlaying;
+			capture.Update(automaticCapture.Value, local != null && local.isPlayerControlled && !local.isPlayerDead && Interaction.RoundActive, replaying);
 			// Freezes only on the alive-to-dead transition, once per death.
 			if (local != null && local.isPlayerDead && !localWasDead) capture.FreezeAtDeath();
 			localWasDead = local != null && local.isPlayerDead;
@@ -632,9 +632,9 @@ public sealed class RevivalSideEffects : MonoBehaviour
 
 	private static AudioSource CreateEffectSource(PlayerControllerB player, string name)
 	{
-		var game = new GameObject(name); game.transform.SetParent(player.transform, false); game.transform.localPosition = Vector3.up * 1.5f;
+		var emitter = new GameObject(name); emitter.transform.SetParent(player.transform, false); emitter.transform.localPosition = Vector3.up * 1.5f;
 		// Heard linearly from 1 to 12 units, the same 12 used for the enemy noise radius.
-		var source = game.AddComponent<AudioSource>(); source.playOnAwake = false; source.loop = false; source.spatialBlend = 1; source.minDistance = 1; source.maxDistance = 12; source.rolloffMode = AudioRolloffMode.Linear;
+		var source = emitter.AddComponent<AudioSource>(); source.playOnAwake = false; source.loop = false; source.spatialBlend = 1; source.minDistance = 1; source.maxDistance = 12; source.rolloffMode = AudioRolloffMode.Linear;
 		if (SoundManager.Instance != null && SoundManager.Instance.diageticMixer != null) { var groups = SoundManager.Instance.diageticMixer.FindMatchingGroups("SFX"); if (groups.Length != 0) source.outputAudioMixerGroup = groups[0]; }
 		return source;
 	}
