@@ -138,7 +138,7 @@ public sealed class DefibrillatorItem : GrabbableObject
         base.LateUpdate();
         // The paddles reach their end pose 0.6 s into the 5 s charge. With 4.7 s remaining,
         // progress is 0.3 / 0.6 = 0.5.
-        var progress = ReviveNetwork.Instance != null && ReviveNetwork.Instance.ActiveTool == NetworkObjectId ? Mathf.Clamp01((float)(5d - ReviveNetwork.Instance.ChargeRemaining) / 0.6f) : 0;
+        var progress = ReviveNetwork.Instance != null && ReviveNetwork.Instance.ActiveTool == NetworkObjectId ? Mathf.Clamp01((float)(ReviveNetwork.ChargeSeconds - ReviveNetwork.Instance.ChargeRemaining) / 0.6f) : 0;
         LeftPaddle.localPosition = Vector3.Lerp(new Vector3(-0.21f, 0, 0), new Vector3(-0.13f, 0.04f, 0.2f), progress);
         RightPaddle.localPosition = Vector3.Lerp(new Vector3(0.21f, 0, 0), new Vector3(0.13f, 0.04f, 0.2f), progress);
         Visual.localRotation = Quaternion.Euler(progress * 20, 0, 0);
@@ -178,7 +178,7 @@ public sealed class DefibrillatorItem : GrabbableObject
             var seconds = Mathf.CeilToInt((float)network.Cooldown);
             text = $"Ciriolator no disponible: {seconds / 60:00}:{seconds % 60:00}";
         }
-        else if (network.ActiveTool == NetworkObjectId) text = $"Desfibrilando… {Mathf.Clamp01((float)(5d - network.ChargeRemaining) / 5f) * 100:0}%";
+        else if (network.ActiveTool == NetworkObjectId) text = $"Desfibrilando… {Mathf.Clamp01((float)(ReviveNetwork.ChargeSeconds - network.ChargeRemaining) / ReviveNetwork.ChargeSeconds) * 100:0}%";
         else if (network.ActiveTool != null) text = "Ciriolator ocupado: reanimación en curso";
         else text = "Ciriolator listo · Mantén E sobre un cadáver recuperable (5 s)";
         GUI.Box(new Rect(Screen.width / 2f - 260, Screen.height * 0.78f, 520, 40), text);

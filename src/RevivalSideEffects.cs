@@ -615,7 +615,7 @@ public sealed class RevivalSideEffects : MonoBehaviour
 		var method = AccessTools.Method(typeof(PlayerControllerB), "Jump_performed");
 		if (method != null) method.Invoke(player, new object[] { default(UnityEngine.InputSystem.InputAction.CallbackContext) });
 		else Plugin.Error("Zalvavo native jump request unavailable; walking and other effects remain enabled.");
-		Plugin.Log($"Zalvavo convulsion requested: client={player.actualClientId}, walk={ConvulsionInputPatch.Installed}, seconds={0.75}, direction={direction:0.0}, jumping={player.isJumping}.");
+		Plugin.Log($"Zalvavo convulsion requested: client={player.actualClientId}, walk={ConvulsionInputPatch.Installed}, seconds={ForcedWalkWindow.Seconds}, direction={direction:0.0}, jumping={player.isJumping}.");
 	}
 
 	internal Vector2 FilterMovement(Vector2 input, PlayerControllerB player)

@@ -17,7 +17,7 @@ public sealed class ReviveNetwork : MonoBehaviour
 	private const string RequestName = "garbevo.desfibrilator.revive.request.v1";
 	private const string EventName = "garbevo.desfibrilator.revive.event.v1";
 	// The HUD asks to hold E for 5 s.
-	private const double ChargeSeconds = 5;
+	internal const float ChargeSeconds = 5;
 	// Every Ciriolator rests 3 minutes after a revival; the HUD shows 180 s as 03:00.
 	private const double CooldownSeconds = 180;
 	// Pulses come every 0.1 s, so 0.35 s without one means three were missed and the charge ends.

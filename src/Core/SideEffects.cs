@@ -64,7 +64,7 @@ public readonly struct ShockImpulse
 public sealed class ForcedWalkWindow
 {
 	// Begun at 10.00 s, the walk lasts until 10.75 s.
-	private const double Seconds = 0.75;
+	public const double Seconds = 0.75;
 	private double until = double.NegativeInfinity;
 	private float heading;
 
