@@ -467,7 +467,7 @@ internal sealed class LastWordsCapture : IMicrophoneSubscriber, IDisposable
         {
             // Checked again under the lock because FreezeAtDeath may clear the flag while this
             // callback waits; nothing is appended after a freeze.
-            if(!allowed)return; // freeze wins after waiting for use of the previous callback
+            if(!allowed)return;
             // A rate change restarts the resampler so phase left from the old rate is not carried
             // over.
             if(previousRate!=format.SampleRate){phase=0;previousRate=format.SampleRate;}

@@ -202,8 +202,7 @@ public sealed class RevivalSideEffects : MonoBehaviour
 	private void ServerTick()
 	{
 		if (manager == null || StartOfRound.Instance == null) return;
-		ulong[] ids = manager.ConnectedClientsIds.ToArray();
-		foreach (ulong client in ids) Guard($"effects for client {client}", () => TickPlayer(client));
+		foreach (ulong client in manager.ConnectedClientsIds.ToArray()) Guard($"effects for client {client}", () => TickPlayer(client));
 	}
 
 	private void TickPlayer(ulong client)
