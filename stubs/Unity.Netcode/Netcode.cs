@@ -10,12 +10,12 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced }
 
     public sealed class NetworkClient { }
 
@@ -76,7 +76,7 @@ namespace Unity.Netcode
     {
         private readonly byte[] buffer;
         private int length;
-        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) => buffer = new byte[size];
+        public FastBufferWriter(int size, Allocator allocator) => buffer = new byte[size];
         private Span<byte> Take(int count)
         {
             if (length + count > buffer.Length) throw new OverflowException($"Writing {count} bytes past the capacity of {buffer.Length}.");
@@ -84,7 +84,7 @@ namespace Unity.Netcode
             return buffer.AsSpan(length - count, count);
         }
         public void WriteValueSafe<T>(in T value) where T : unmanaged => MemoryMarshal.Write(Take(Unsafe.SizeOf<T>()), in value);
-        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0) => value.AsSpan(offset, size < 0 ? value.Length : size).CopyTo(Take(size < 0 ? value.Length : size));
+        public void WriteBytesSafe(byte[] value) => value.CopyTo(Take(value.Length));
         public byte[] ToArray() => buffer.AsSpan(0, length).ToArray();
         public void Dispose() { }
     }
@@ -103,6 +103,6 @@ namespace Unity.Netcode
             return data.AsSpan(Position - count, count);
         }
         public void ReadValueSafe<T>(out T value) where T : unmanaged => value = MemoryMarshal.Read<T>(Take(Unsafe.SizeOf<T>()));
-        public void ReadBytesSafe(ref byte[] value, int bytesToRead, int offset = 0) => Take(bytesToRead).CopyTo(value.AsSpan(offset));
+        public void ReadBytesSafe(ref byte[] value, int bytesToRead) => Take(bytesToRead).CopyTo(value);
     }
 }

@@ -15,7 +15,7 @@ namespace UnityEngine
         public bool SetData(float[] values, int offset) { Array.Copy(values, 0, data, offset, Math.Min(values.Length, data.Length - offset)); return true; }
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Linear }
 
     public sealed class AudioSource : Behaviour
     {
